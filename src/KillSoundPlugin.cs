@@ -1,5 +1,4 @@
 using BepInEx;
-using ComputerysModdingUtilities;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -40,7 +39,7 @@ namespace ValorantKillSoundMod
 
             Application.logMessageReceived += OnLogMessageReceived;
 
-            Logger.LogInfo($"[KillSounds] Version 14.9.0 loaded. {soundFilePaths.Count} .WAV files ready.");
+            Logger.LogInfo($"[KillSounds] Version 14.10.0 loaded. {soundFilePaths.Count} .WAV files ready.");
         }
 
         private void OnDestroy()
