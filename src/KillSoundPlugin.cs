@@ -9,7 +9,7 @@ using UnityEngine;
 
 namespace ValorantKillSoundMod
 {
-    // Tu GUID v√°lido de Thunderstore
+    // Tu GUID válido de Thunderstore
     [BepInPlugin("Killsound", "Kill Sound Plugin", "14.10.0")]
     public class KillSoundPlugin : BaseUnityPlugin
     {
@@ -19,7 +19,7 @@ namespace ValorantKillSoundMod
         private static int globalKillCount = 0;
         private static int matchSeed = 0;
         
-        // Variable para guardar el SteamID del anfitri√≥n actual
+        // Variable para guardar el SteamID del anfitrión actual
         private static string currentHostSteamId = string.Empty;
 
         private void Awake()
